@@ -13,15 +13,11 @@ using vs.com.dalbero.easbg.easbu.dci.ped.itf;
 using vs.com.dalbero.easbg.easbu.dci.wse.SessionManage;
 using vs.com.dalbero.gdsbg.easbu.dci.ped.itf;
 using vs.com.galretro.pam.basic.mbox.itf;
-using vs.com.galretro.pam.basic.upload.lib;
 using vs.com.galretro.pam.basic.upload.itf;
 using vs.com.dalbero.gdsbg.easbu.dci.post.net;
 
-using Spring.Caching;
 using Spring.Context;
 using Spring.Context.Support;
-using Spring.Context.Event;
-using Spring.Objects;
 using Spring.Objects.Factory;
 using vs.com.dalbero.gdsbg.easbu.dci.ped.reflection.wrapper;
 
@@ -77,6 +73,7 @@ namespace vs.com.galretro.pam.basic.upload
         public override bool init()
         {
             base.init();
+            m_imb = this.IMailBox;
             Console.Out.WriteLine("{0}: init() is called.", System.Reflection.Assembly.GetExecutingAssembly().FullName);
 
             return true;

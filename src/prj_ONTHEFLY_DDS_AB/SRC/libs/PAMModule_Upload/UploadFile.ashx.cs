@@ -22,13 +22,13 @@ namespace vs.com.galretro.dds3.basic.upload
             string isConfirmed = hc.Request.Params["hfIsConfirmed"];
 
             //【步驟2】 檢查用戶授權身份(Token)，是否為WEB-SERVICE的合法使用者?
-            vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage.SessionEntity session =
-            vs.com.dalbero.evdalor.telrerel.dci.wse.SessionManage.SessionAuthentication.getInstance().checkAuthentication(domain, token, null);
+            vs.com.dalbero.easbg.easbu.dci.wse.SessionManage.SessionEntity session =
+            vs.com.dalbero.easbg.easbu.dci.wse.SessionManage.SessionAuthentication.getInstance().checkAuthentication(domain, token, null);
 
             Console.WriteLine("UploadFile.ashx\\ProcessRequest(): account={0}", session.Account);
 
             //【步驟3】 取得SPRING-IOC容器
-            Spring.Context.IApplicationContext ctx = vs.com.dalbero.evdalor.telrerel.dci.wse.HttpListenerWrapper.SpringContext as Spring.Context.IApplicationContext;
+            Spring.Context.IApplicationContext ctx = vs.com.dalbero.easbg.easbu.dci.wse.HttpListenerWrapper.SpringContext as Spring.Context.IApplicationContext;
 
             //【步驟4】 取得對應的SPRING物件
             vs.com.galretro.pam.basic.upload.itf.IUpload upload1 = ctx.GetObject("UploadApp") as vs.com.galretro.pam.basic.upload.itf.IUpload;

@@ -1,0 +1,1 @@
+<%@ WebHandler Language="C#" Class="vs.com.galretro.dds3.basic.upload.UploadFile" %>

@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" Class="vs.com.galretro.pam.basic.upload.WebService_IInventory" %>
