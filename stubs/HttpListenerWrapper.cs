@@ -7,6 +7,8 @@ using System.Net;
 using System.Threading;
 using System.Web;
 using System.Web.Hosting;
+using Mono.Unix;
+using Mono.Unix.Native;
 using Spring.Context;
 using Spring.Context.Support;
 using vs.com.dalbero.easbg.easbu.dci.ped.impl;
@@ -19,16 +21,15 @@ namespace vs.com.dalbero.easbg.easbu.dci.wse
         public static IApplicationContext SpringContext;
         private List<DCIApplicationBase> m_apps = new List<DCIApplicationBase>();
 
-        /// <summary>mono bin/DDSHost.exe [port], from the web root; Ctrl-C stops it.</summary>
+        /// <summary>mono bin/DDSHost.exe [port], from the web root; Ctrl-C or SIGTERM stops it.</summary>
         public static void Main(string[] args)
         {
             HttpListenerWrapper host = (HttpListenerWrapper)ApplicationHost.CreateApplicationHost(
                 typeof(HttpListenerWrapper), "/", Directory.GetCurrentDirectory());
-            ManualResetEvent mreEnded = new ManualResetEvent(false);
-            Console.CancelKeyPress += (s, e) => { e.Cancel = true; mreEnded.Set(); };
             host.start(args.Length > 0 ? int.Parse(args[0]) : 9002);
-            mreEnded.WaitOne();
+            UnixSignal.WaitAny(new[] { new UnixSignal(Signum.SIGINT), new UnixSignal(Signum.SIGTERM) });
             host.stop();
+            Console.Out.WriteLine("DDSHost: stopped.");
         }
 
         public override object InitializeLifetimeService() { return null; }
