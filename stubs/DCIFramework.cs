@@ -123,49 +123,40 @@ namespace vs.com.dalbero.gdsbg.easbu.dci.ped.impl
     public class DCIDBAccess : IDCIDBAccess
     {
         private SqliteConnection m_conn;
-        private List<SqliteParameter> m_params = new List<SqliteParameter>();
+        private SqliteCommand m_cmd;
         private List<DataSet> m_dataSets = new List<DataSet>();
 
         public DCIDBAccess(string sConnStr)
         {
             m_conn = new SqliteConnection(sConnStr);
             m_conn.Open();
+            m_cmd = m_conn.CreateCommand();
         }
 
-        public void clearParameters() { m_params.Clear(); }
+        public void clearParameters() { m_cmd.Parameters.Clear(); }
 
         public void addParameter(string sName, DbType dbType, object value)
         {
-            m_params.Add(new SqliteParameter(sName, dbType) { Value = value });
+            m_cmd.Parameters.Add(new SqliteParameter(sName, dbType) { Value = value });
         }
 
-        private SqliteCommand createCommand(string sSql)
+        private SqliteCommand command(string sSql)
         {
-            SqliteCommand cmd = m_conn.CreateCommand();
-            cmd.CommandText = sSql;
-            foreach (SqliteParameter p in m_params)
-                cmd.Parameters.Add(new SqliteParameter(p.ParameterName, p.DbType) { Value = p.Value });
-            return cmd;
+            m_cmd.CommandText = sSql;
+            return m_cmd;
         }
 
         public DataSet executeQuery(string sSql)
         {
             DataSet ds = new DataSet();
-            using (SqliteCommand cmd = createCommand(sSql))
-                new SqliteDataAdapter(cmd).Fill(ds);
+            new SqliteDataAdapter(command(sSql)).Fill(ds);
             m_dataSets.Add(ds);
             return ds;
         }
 
-        public object executeScalar(string sSql)
-        {
-            using (SqliteCommand cmd = createCommand(sSql)) return cmd.ExecuteScalar();
-        }
+        public object executeScalar(string sSql) { return command(sSql).ExecuteScalar(); }
 
-        public int executeUpdate(string sSql)
-        {
-            using (SqliteCommand cmd = createCommand(sSql)) return cmd.ExecuteNonQuery();
-        }
+        public int executeUpdate(string sSql) { return command(sSql).ExecuteNonQuery(); }
 
         public void release()
         {

@@ -5,9 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Spring.Context.Support;
-using vs.com.dalbero.easbg.easbu.dci.ped.impl;
 using vs.com.dalbero.easbg.easbu.dci.wse.SessionManage;
-using vs.com.galretro.pam.basic.upload.itf;
 using Xunit;
 
 namespace vs.com.galretro.pam.basic.upload.tests
