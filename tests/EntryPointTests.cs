@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Spring.Context.Support;
 using vs.com.dalbero.easbg.easbu.dci.wse.SessionManage;
 using Xunit;
@@ -51,6 +52,8 @@ namespace vs.com.galretro.pam.basic.upload.tests
             Assert.Equal("bob", se.Account);
             Assert.Equal(2L, se["UserRecID"]);
             Assert.Equal(2L, se["CompanyRecID"]);
+
+            Assert.Null(login("CORP", "nobody")["UserRecID"]);
         }
 
         [Fact]
@@ -108,6 +111,13 @@ namespace vs.com.galretro.pam.basic.upload.tests
             string sAnswer = s_app.startPackage(login("CORP", "alice"), "install", InvRecID);
             Assert.Contains("install", sAnswer);
             Assert.Contains(string.Format("/conf/UploadApp/Uploaded/{0}_d.zip", ItemRecID), sAnswer);
+
+            // calls at the same time each get the answer to their own command
+            Task<string>[] aCalls = Enumerable.Range(0, 6).Select(i => Task.Factory.StartNew(
+                () => s_app.startPackage(null, "cmd" + i, InvRecID), TaskCreationOptions.LongRunning)).ToArray();
+            Assert.True(Task.WaitAll(aCalls, 60000));
+            for (int i = 0; i < aCalls.Length; i++)
+                Assert.Contains("cmd" + i + " ", aCalls[i].Result);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace vs.com.galretro.pam.basic.upload.tests
 
         private string get(string sPath) { return m_http.GetStringAsync(m_sBase + sPath).Result; }
 
-        private string post(HttpContent content) { return m_http.PostAsync(m_sBase + "UploadFile.ashx", content).Result.Content.ReadAsStringAsync().Result; }
+        private string post(HttpContent content) { return m_http.PostAsync(m_sBase + "UploadFile.ashx", content).Result.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result; }
 
         private string upload(params string[] asFiles)
         {
@@ -99,6 +99,7 @@ namespace vs.com.galretro.pam.basic.upload.tests
                 Assert.Equal("a.txt", get("conf/UploadApp/Uploaded/1_a.txt"));
 
                 answer(upload("c.txt"), "0");
+                answer(upload(""), "1");
                 Assert.Equal(0L, WebRoot.execute(sRoot, "SELECT count(*) FROM c_inventory WHERE rec_id=3"));
 
                 Assert.Contains(">1<", soap("deleteInventory", "<RecID>1</RecID>").Content.ReadAsStringAsync().Result);

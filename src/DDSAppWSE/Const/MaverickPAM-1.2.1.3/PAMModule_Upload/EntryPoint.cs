@@ -191,7 +191,7 @@ AND {0}
                 }
 
                 //登入系統
-                if (m_imb != null)
+                if (m_imb != null && se["UserRecID"] != null)
                     m_imb.putMessage(se, (int)(Int64)se["UserRecID"], @"登入系統", @"用戶登入系統", -1);
             }
             finally
@@ -515,9 +515,14 @@ WHERE 1=1
                 if (idda != null) { idda.release(); idda = null; }
             }
 
-            m_maecs.command(1, sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
-            areCommandDone.WaitOne();
-            return m_sMAEResponse;
+            lock (areCommandDone)
+            {
+                areCommandDone.Reset(); //逾時後才到的回應, 不得當作這次的回應
+                m_maecs.command(1, sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
+                if (!areCommandDone.WaitOne(30000))
+                    throw new TimeoutException("MAEServer did not answer.");
+                return m_sMAEResponse;
+            }
         }
         /// <summary>
         /// 執行啟動程式.
@@ -550,9 +555,14 @@ WHERE 1=1
             }
             
             
-            m_maecs.command(1, sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
-            areCommandDone.WaitOne();
-            return m_sMAEResponse;
+            lock (areCommandDone)
+            {
+                areCommandDone.Reset(); //逾時後才到的回應, 不得當作這次的回應
+                m_maecs.command(1, sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
+                if (!areCommandDone.WaitOne(30000))
+                    throw new TimeoutException("MAEServer did not answer.");
+                return m_sMAEResponse;
+            }
         }
 
         private object maecs_onCommand(int CmdCode, params object[] aoArg)

@@ -132,7 +132,7 @@ namespace vs.com.galretro.dds3.basic.upload
             }
             else
             {
-                string[] invrecids = hc.Request.Params["hfInvRecID"].ToString().Split(',');
+                string[] invrecids = hc.Request.Params["hfInvRecID"].ToString().Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string id in invrecids)
                 {
