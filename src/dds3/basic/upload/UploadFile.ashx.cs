@@ -21,22 +21,22 @@ namespace vs.com.galretro.dds3.basic.upload
             string token = hc.Request.Params["hfToken"];
             string isConfirmed = hc.Request.Params["hfIsConfirmed"];
 
-            //【步驟2】 檢查用戶授權身份(Token)，是否為WEB-SERVICE的合法使用者?
+            //檢查用戶授權身份(Token)，是否為WEB-SERVICE的合法使用者?
             vs.com.dalbero.easbg.easbu.dci.wse.SessionManage.SessionEntity session =
             vs.com.dalbero.easbg.easbu.dci.wse.SessionManage.SessionAuthentication.getInstance().checkAuthentication(domain, token, null);
 
             Console.WriteLine("UploadFile.ashx\\ProcessRequest(): account={0}", session.Account);
 
-            //【步驟3】 取得SPRING-IOC容器
-            Spring.Context.IApplicationContext ctx = vs.com.dalbero.easbg.easbu.dci.wse.HttpListenerWrapper.SpringContext as Spring.Context.IApplicationContext;
+            //取得SPRING-IOC容器
+            Spring.Context.IApplicationContext ctx = vs.com.dalbero.easbg.easbu.dci.wse.HttpListenerWrapper.SpringContext;
 
-            //【步驟4】 取得對應的SPRING物件
-            vs.com.galretro.pam.basic.upload.itf.IUpload upload1 = ctx.GetObject("UploadApp") as vs.com.galretro.pam.basic.upload.itf.IUpload;
+            //取得對應的SPRING物件
+            vs.com.galretro.pam.basic.upload.itf.IUpload upload = ctx.GetObject("UploadApp") as vs.com.galretro.pam.basic.upload.itf.IUpload;
 
-            //【步驟5】 取得對應的SPRING物件
+            //取得對應的SPRING物件
             vs.com.galretro.pam.basic.mbox.itf.IMailBox mailbox = ctx.GetObject("MailBoxApp") as vs.com.galretro.pam.basic.mbox.itf.IMailBox;
 
-            //【步驟6】 取得每次在服務器端，資料已暫存成功的追蹤碼
+            //取得每次在服務器端，資料已暫存成功的追蹤碼
             List<int> invrecid = new List<int>();
 
             if (isConfirmed == null)
@@ -55,9 +55,9 @@ namespace vs.com.galretro.dds3.basic.upload
                     //將資料暫存于【文件通道DB】
                     //--------------------------------------
 
-                    int compRecID = -1;
+                    int itemRecID = -1;
 
-                    int isbilling = upload1.uploadEAR(
+                    int newInvRecID = upload.uploadEAR(
                         session.Account,
                         hc.Request.Params["selCategory"],
                         hc.Request.Params["tbName"],
@@ -70,9 +70,9 @@ namespace vs.com.galretro.dds3.basic.upload
                         hc.Request.Params["selFeeType"], 
                         hc.Request.Params["tbFee"], 
                         filename, 
-                        out compRecID);
+                        out itemRecID);
 
-                    invrecid.Add(isbilling);
+                    invrecid.Add(newInvRecID);
 
                     //--------------------------------------
                     //信息機制將資料暫存成功通知
@@ -88,12 +88,12 @@ namespace vs.com.galretro.dds3.basic.upload
 
 
                     //--------------------------------------
-                    //將文件資料暫存于服務器端 ... upload1文件通道，InputStream屬性
+                    //將文件資料暫存于服務器端 ... upload文件通道，InputStream屬性
                     //--------------------------------------
-                    if (upload1 != null)
+                    if (upload != null)
                     {
 
-                        total += upload1.onDataArrived(string.Format("{0}_{1}", compRecID, filename), uploadFile.InputStream);
+                        total += upload.onDataArrived(string.Format("{0}_{1}", itemRecID, filename), uploadFile.InputStream);
                     }
                 }
 
@@ -125,25 +125,25 @@ namespace vs.com.galretro.dds3.basic.upload
                     System.IO.Directory.GetCurrentDirectory(),
                     hc.Request.PhysicalPath,
                     hc.Request.PhysicalApplicationPath,
-                    upload1.ImageBookURL,
+                    upload.ImageBookURL,
                     domain,
                     token,
                     string.Join(",", invrecid.ToArray())));
             }
             else
             {
-                string[] invrecids = hc.Request.Params["hfInvRecID"].ToString().Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+                string[] invrecids = hc.Request.Params["hfInvRecID"].Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                 foreach (string id in invrecids)
                 {
                     int invrecid1 = int.Parse(id);
                     if (isConfirmed == "0")
                     {
-                        upload1.cancelEAR(session.Account, invrecid1);
+                        upload.cancelEAR(session.Account, invrecid1);
                     }
                     else if (isConfirmed == "1")
                     {
-                        upload1.commitEAR(session.Account, invrecid1);
+                        upload.commitEAR(session.Account, invrecid1);
                     }
                 }
             }
