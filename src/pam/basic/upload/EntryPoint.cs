@@ -27,7 +27,7 @@ namespace vs.com.galretro.pam.basic.upload
     public class EntryPoint : DCIApplicationBase, IUpload, IInventory
     {
         #region The mechanism of the initilization for derived DCIApplicationBase.
-        private string m_SMAEAddress;
+        private string m_sMAEAddress;
         public string ImageBookURL
         {
             get { return this.ConfigInfo.GlobalParamMap["ImageBookURL"] as string; }
@@ -50,7 +50,7 @@ namespace vs.com.galretro.pam.basic.upload
         public EntryPoint(IDCIConfiguration idcic, IDCILog idcil) : base(idcic, idcil)
         {
             m_ctx = ContextRegistry.GetContext();
-            m_SMAEAddress = m_idcic.GlobalParamMap["MAEServer.Address"] as string;
+            m_sMAEAddress = m_idcic.GlobalParamMap["MAEServer.Address"] as string;
             m_sUploadedSubFolder = m_idcic.GlobalParamMap["UploadedSubFolder"] as string;
             this.m_IsMyConsoleMessageShown = false;
             if (m_idcic.compareGlobalParam<Int32>("IsMyConsoleMessageShown", 1, -1) == 0)
@@ -94,7 +94,6 @@ namespace vs.com.galretro.pam.basic.upload
             if (!m_maecs.start(@"<credential-is-not-requires>"))
                 throw new HttpException(500, "MAEClientStub.start() is failed !");
 
-            IApplicationContext ctx = ContextRegistry.GetContext();
             while (!this.IsStopped)
             {
                 try { this.DCIProcessLife.onHeartBeating(); } catch (Exception ex) { log(5, "upload\\EntryPoint.start(): failed.\n" + ex); }
@@ -253,21 +252,21 @@ DELETE FROM c_item WHERE rec_id=:rec_id
 ");
                 idda.clearParameters();
                 idda.addParameter("rec_id", DbType.Int16, ItemRecID);
-                int nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
 
                 s = string.Format(@"
 DELETE FROM c_order WHERE rec_id=:rec_id
 ");
                 idda.clearParameters();
                 idda.addParameter("rec_id", DbType.Int16, OrderRecID);
-                nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
 
                 s = string.Format(@"
 DELETE FROM c_inventory WHERE rec_id=:rec_id
 ");
                 idda.clearParameters();
                 idda.addParameter("rec_id", DbType.Int16, InvRecID);
-                nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
             }
             finally
             {
@@ -328,7 +327,7 @@ WHERE rec_id=:rec_id
                 idda.clearParameters();
                 idda.addParameter("creator_id", DbType.Int16, UserRecID);
                 idda.addParameter("rec_id", DbType.Int16, ItemRecID);
-                int nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
 
                 //訂單完成
                 s = string.Format(@"
@@ -339,7 +338,7 @@ WHERE rec_id=:rec_id
                 idda.clearParameters();
                 idda.addParameter("status", DbType.Int16, 4);
                 idda.addParameter("rec_id", DbType.Int16, OrderRecID);
-                nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
 
                 //庫存空間取得
                 s = string.Format(@"
@@ -350,7 +349,7 @@ WHERE rec_id=:rec_id
                 idda.clearParameters();
                 idda.addParameter("creator_id", DbType.Int16, UserRecID);
                 idda.addParameter("rec_id", DbType.Int16, InvRecID);
-                nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
             }
             finally
             {
@@ -402,7 +401,7 @@ values (:category_id,:name,:description,:version,0,:fee_type,:fee,:org_filename,
                 idda.addParameter("fee", DbType.Int16, Int32.Parse(sItemFee));
                 idda.addParameter("org_filename", DbType.String, sOrgFilename);
                 idda.addParameter("creator_id", DbType.Int16, 0); //登記取得擁有者時, 還不確定是否commit成功...
-                int nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
                 idda.clearParameters();
 
                 //std. sqlite
@@ -418,7 +417,7 @@ values (:item_id,:quantity,:valid_time,:status,:creator_id)
                 idda.addParameter("valid_time", DbType.DateTime, TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, TimeZoneInfo.Utc.Id));
                 idda.addParameter("status", DbType.Int16, 1);
                 idda.addParameter("creator_id", DbType.Int16, UserRecID);
-                nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
                 idda.clearParameters();
 
                 //std. sqlite
@@ -435,7 +434,7 @@ values (:item_id,:order_id,:quantity,:valid_time,:creator_id)
                 idda.addParameter("quantity", DbType.Int16, 0);
                 idda.addParameter("valid_time", DbType.DateTime, TimeZoneInfo.ConvertTimeBySystemTimeZoneId(DateTime.Now, TimeZoneInfo.Utc.Id));
                 idda.addParameter("creator_id", DbType.Int16, 0); //登記取得擁有者時, 還不確定是否commit成功...
-                nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
                 idda.clearParameters();
 
                 //std. sqlite
@@ -465,8 +464,6 @@ values (:item_id,:order_id,:quantity,:valid_time,:creator_id)
                 FileStream fsDst = new System.IO.FileStream(DestFile, System.IO.FileMode.Create);
                 try
                 {
-                    StreamWriter sw = new StreamWriter(fsDst);
-
                     Int32 len;
                     byte[] buff = new byte[8192];
                     while ((len = stmSrc.Read(buff, 0, buff.Length)) != 0)
@@ -474,7 +471,6 @@ values (:item_id,:order_id,:quantity,:valid_time,:creator_id)
                         fsDst.Write(buff, 0, len);
                         nTotal += len;
                     }
-                    sw.Close();
                 }
                 finally
                 {
@@ -667,7 +663,7 @@ WHERE rec_id=:rec_id
                 idda.clearParameters();
                 idda.addParameter("creator_id", DbType.Int16, -1);
                 idda.addParameter("rec_id", DbType.Int16, ItemRecID);
-                int nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
 
                 //取消inventory的擁有權...
                 s = string.Format(@"
@@ -678,7 +674,7 @@ WHERE rec_id=:rec_id
                 idda.clearParameters();
                 idda.addParameter("creator_id", DbType.Int16, -1);
                 idda.addParameter("rec_id", DbType.Int16, RecID);
-                nRetCode = idda.executeUpdate(s);
+                idda.executeUpdate(s);
 
                 return idda.executeUpdate(s);
             }

@@ -12,11 +12,10 @@ namespace vs.com.galretro.pam.basic.upload
             {
                 string sDomain = Request.Params["Domain"];
                 string sToken = Request.Params["Token"];
-                string sAccount = Request.Params["UserName"];
                 #region 試著做登入動作
                 ///--------------------------------------------
                 /// 自動登入, 任意設備登入.
-                SessionEntity se = SessionAuthentication.getInstance().checkAuthentication(sDomain, sToken);
+                SessionAuthentication.getInstance().checkAuthentication(sDomain, sToken);
 
                 ///--------------------------------------------
                 Console.Out.WriteLine("UploadFile.aspx\\UploadFilePage.Page_Load(): session is existed: domain={0}", sDomain);
