@@ -511,14 +511,7 @@ WHERE 1=1
                 if (idda != null) { idda.release(); idda = null; }
             }
 
-            lock (areCommandDone)
-            {
-                areCommandDone.Reset(); //逾時後才到的回應, 不得當作這次的回應
-                m_maecs.command(1, sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
-                if (!areCommandDone.WaitOne(30000))
-                    throw new TimeoutException("MAEServer did not answer.");
-                return m_sMAEResponse;
-            }
+            return commandMAE(sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
         }
         /// <summary>
         /// 執行啟動程式.
@@ -551,10 +544,18 @@ WHERE 1=1
             }
             
             
+            return commandMAE(sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
+        }
+
+        /// <summary>
+        /// 送出命令給MAEServer, 一次一個, 等待它的回應.
+        /// </summary>
+        private string commandMAE(string sCommand, string sURL)
+        {
             lock (areCommandDone)
             {
                 areCommandDone.Reset(); //逾時後才到的回應, 不得當作這次的回應
-                m_maecs.command(1, sStartCommand, string.Format("http://127.0.0.1:9002/conf/{0}/{1}{2}_{3}", this.ConfigInfo.ApplicationName, m_sUploadedSubFolder, nRecID, orgfilename));
+                m_maecs.command(1, sCommand, sURL);
                 if (!areCommandDone.WaitOne(30000))
                     throw new TimeoutException("MAEServer did not answer.");
                 return m_sMAEResponse;
